@@ -32,11 +32,13 @@ def certificate():
     if not os.path.exists(cert):
         os.makedirs(TLS, exist_ok=True)
         openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-keyout", ca_key,
-                "-out", ca, "-subj", "/CN=OpsLinX release server stand-in CA")
+                "-out", ca, "-subj", "/CN=OpsLinX release server stand-in CA " + os.urandom(4).hex())
         openssl("req", "-new", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", request,
                 "-subj", "/CN=" + NAMES[0], "-addext", "subjectAltName=" + ",".join("DNS:" + n for n in NAMES))
         openssl("x509", "-req", "-in", request, "-CA", ca, "-CAkey", ca_key, "-CAcreateserial",
                 "-days", "825", "-sha256", "-copy_extensions", "copyall", "-out", cert)
+    # cert-sync makes Mono's user store hold just this CA; Mono names its files by the subject,
+    # so each CA gets a subject of its own.
     subprocess.run(["cert-sync", "--quiet", "--user", ca], check=True, capture_output=True)
     return cert, key
 

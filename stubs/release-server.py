@@ -37,7 +37,7 @@ def certificate():
                 "-subj", "/CN=" + NAMES[0], "-addext", "subjectAltName=" + ",".join("DNS:" + n for n in NAMES))
         openssl("x509", "-req", "-in", request, "-CA", ca, "-CAkey", ca_key, "-CAcreateserial",
                 "-days", "825", "-sha256", "-copy_extensions", "copyall", "-out", cert)
-    # cert-sync makes Mono's user store hold just this CA; Mono names its files by the subject,
+    # cert-sync has Mono's user store trust this CA; the store names its files by the subject,
     # so each CA gets a subject of its own.
     subprocess.run(["cert-sync", "--quiet", "--user", ca], check=True, capture_output=True)
     return cert, key

@@ -23,11 +23,10 @@ internal sealed class SetupInstance : IDisposable
         }
         if (!worker)
         {
-            var interactiveInstallationSignal = MutexRights.Modify | MutexRights.Synchronize;
-            var installer = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-            security.AddAccessRule(new MutexAccessRule(installer, interactiveInstallationSignal, AccessControlType.Allow));
+            var authenticatedUsers = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+            security.AddAccessRule(new MutexAccessRule(authenticatedUsers, MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
         }
-        Boolean createdNew;
+        bool createdNew;
         mutex = new Mutex(false, name, out createdNew, security);
         try { Acquired = mutex.WaitOne(0); }
         catch (AbandonedMutexException) { Acquired = true; }

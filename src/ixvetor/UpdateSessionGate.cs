@@ -56,7 +56,7 @@ internal sealed class UpdateSessionGate : IDisposable
     {
         _file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         var overlapped = new Overlapped();
-        if (!LockFileEx(_file.SafeFileHandle, (uint)(exclusive ? LockExclusiveFlag : 0) | LockFailImmediatelyFlag,
+        if (!LockFileEx(_file.SafeFileHandle, (exclusive ? LockExclusiveFlag : 0) | LockFailImmediatelyFlag,
             0, 1, 0, ref overlapped))
         {
             var error = Marshal.GetLastWin32Error();
